@@ -243,7 +243,7 @@ namespace ProcIDInstallerCustomActions
                         // 0x906ED = 591597. A shorter string throws, and the catch below then
                         // returns the last value that was set. With several processors, the last
                         // one wins.
-                        cpuid = Convert.ToUInt64(((ManagementObject)queryObj)["ProcessorId"].ToString().Trim().Substring(11), 16);
+                        cpuid = Convert.ToUInt64(queryObj["ProcessorId"].ToString().Trim().Substring(11), 16);
                     }
                 }
                 session.Log($"GetProcessorID: WMI call passed with CPUID = {cpuid}");
@@ -272,7 +272,7 @@ namespace ProcIDInstallerCustomActions
                     {
                         // A null Name throws here and is caught, leaving the previous value, or
                         // empty if there is none. With several processors, the last name is kept.
-                        processorName = ((ManagementObject)queryObj)["Name"].ToString().Trim();
+                        processorName = queryObj["Name"].ToString().Trim();
                     }
                 }
                 session.Log($"GetProcessorName: WMI call passed with CPU = {processorName}");
